@@ -1,0 +1,33 @@
+using System.Collections.ObjectModel;
+using System.Security.Cryptography;
+
+using CoreWCF;
+using CoreWCF.Channels;
+using CoreWCF.Description;
+using CoreWCF.Dispatcher;
+
+namespace ComplexFileService;
+
+public class MessageMiddleware : IServiceBehavior
+{
+    public void AddBindingParameters(ServiceDescription serviceDescription, ServiceHostBase serviceHostBase, Collection<ServiceEndpoint> endpoints, BindingParameterCollection bindingParameters)
+    {
+    }
+
+    public void ApplyDispatchBehavior(ServiceDescription serviceDescription, ServiceHostBase serviceHostBase)
+    {
+        foreach(var item in serviceHostBase.ChannelDispatchers)
+        {
+            ChannelDispatcher dispactcher = (ChannelDispatcher)item;
+            foreach(var endpoint in dispactcher.Endpoints)
+            {
+                endpoint.DispatchRuntime.MessageInspectors.Add(new MessageInspection());
+            }
+        }
+    }
+
+    public void Validate(ServiceDescription serviceDescription, ServiceHostBase serviceHostBase)
+    {
+
+    }
+}
