@@ -39,7 +39,7 @@ public sealed class UserDatabase : LocalDB.LocalDB
     {
         if (db != null)
         {
-            throw new NullReferenceException($"{nameof(FileDatabase)} already initialized!");
+            throw new NullReferenceException($"{nameof(UserDatabase)} already initialized!");
         }
 
         db = new Microsoft.Data.Sqlite.SqliteConnection(DB_CONNECTION_STRING);
