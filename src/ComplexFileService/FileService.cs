@@ -30,7 +30,7 @@ public class FileService : IFileService, IUserService
 
     public FileStatusEnum UploadFile(string fileIdentifier, byte[] data, long user_id)
     {
-        throw new NotImplementedException("Temporarily down, migrating entire stack to a new, transient form of file storage.");
+        return file_db_ref.WriteFile(fileIdentifier, new MemoryStream(data), user_id) ? FileStatusEnum.Good : FileStatusEnum.Bad;
     }
 
     public FileStatusEnum CheckFile(string fileIdentifier, long user_id)
@@ -57,7 +57,7 @@ public class FileService : IFileService, IUserService
 
     long IUserService.SignUp(string username, string password)
     {
-        throw new NotImplementedException("Whoops, didn't add this functionality.  Silly me!");
+        return user_db_ref.registerNewUser(username, password);
     }
 
     public string[] GetFiles(long user_id)

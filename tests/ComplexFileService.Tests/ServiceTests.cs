@@ -131,6 +131,26 @@ public class ServiceTests : IClassFixture<ServiceFixture>
         Assert.Throws<FaultException>(() => files.DownloadFile("flag", UiUser));
     }
 
+    [Fact]
+    public void SignUp_AnswersANewIdOnceAName()
+    {
+        var users = Client<IUserService>();
+        long id = users.SignUp("New_User", "secret");
+        Assert.Equal(id, users.Login("New_User", "secret"));
+        Assert.Equal(-1, users.SignUp("New_User", "other"));
+    }
+
+    [Fact]
+    public void UploadFile_StoresANewNameForItsOwner()
+    {
+        var files = Client<IFileService>();
+        byte[] data = [1, 2, 3];
+        Assert.Equal(FileStatusEnum.Good, files.UploadFile("new.bin", data, UiUser));
+        Assert.Contains("new.bin", files.GetFiles(UiUser));
+        Assert.Equal(data, files.DownloadFile("new.bin", UiUser));
+        Assert.Equal(FileStatusEnum.Bad, files.UploadFile("new.bin", data, UiUser));
+    }
+
     [Theory]
     [InlineData(null, 0u)]
     [InlineData("1", 0u)]
