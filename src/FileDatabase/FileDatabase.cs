@@ -206,7 +206,7 @@ public sealed class FileDatabase : LocalDB.LocalDB
                 return Array.Empty<string>();
             }
 
-            return output;
+            return Array.FindAll(output, name => name != null);
         }
     }
 }

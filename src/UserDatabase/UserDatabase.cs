@@ -65,7 +65,7 @@ public sealed class UserDatabase : LocalDB.LocalDB
         {
             long hashed_pw = HashPassword(password);
 
-            var cmd = setupQuery(
+            using var cmd = setupQuery(
                 """
                 SELECT user_id FROM USERS
                 WHERE username = $username AND password_hash = $pw_hash
@@ -99,7 +99,7 @@ public sealed class UserDatabase : LocalDB.LocalDB
         {
             long hashed_pw = HashPassword(password);
 
-            var cmd = setupQuery(
+            using var cmd = setupQuery(
                 """
                 INSERT INTO USERS (username, password_hash, metadata) VALUES
                 ($username, $pw_hash, 0);
