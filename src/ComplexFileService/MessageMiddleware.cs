@@ -18,8 +18,8 @@ public class MessageMiddleware : IServiceBehavior
     {
         foreach(var item in serviceHostBase.ChannelDispatchers)
         {
-            ChannelDispatcher dispactcher = (ChannelDispatcher)item;
-            foreach(var endpoint in dispactcher.Endpoints)
+            ChannelDispatcher dispatcher = (ChannelDispatcher)item;
+            foreach(var endpoint in dispatcher.Endpoints)
             {
                 endpoint.DispatchRuntime.MessageInspectors.Add(new MessageInspection());
             }
