@@ -195,7 +195,7 @@ public sealed class FileDatabase : LocalDB.LocalDB
             try
             {
                 int out_index = 0;
-                using DbDataReader r = (DbDataReader)cmd.ExecuteReader();
+                using DbDataReader r = cmd.ExecuteReader();
                 while (r.Read())
                 {
                     output[out_index] = r.GetString(0);
