@@ -22,9 +22,9 @@ public class FileService : IFileService, IUserService
     {
     }
 
-    public byte[] DownloadFile(string fileIdentifier, long owner_id)
+    public byte[] DownloadFile(string fileIdentifier, long user_id)
     {
-        return file_db_ref.ReadFile(fileIdentifier, owner_id);
+        return file_db_ref.ReadFile(fileIdentifier, user_id);
     }
 
 

@@ -124,7 +124,7 @@ public sealed class FileDatabase : LocalDB.LocalDB
         }
     }
 
-    public byte[] ReadFile(string fileIdentifier, long owner_id)
+    public byte[] ReadFile(string fileIdentifier, long user_id)
     {
         lock (padlock)
         {
@@ -153,7 +153,7 @@ public sealed class FileDatabase : LocalDB.LocalDB
                     file_owner = r.GetInt32(1);
 
                     // Enforce that the user has access to the data!
-                    if (file_owner != owner_id)
+                    if (file_owner != user_id)
                     {
                         throw new SecurityException("User does not own file!");
                     }
