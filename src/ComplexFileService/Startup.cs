@@ -74,8 +74,7 @@ public class Startup
 
         FileDatabase.FileDatabase f_db = FileDatabase.FileDatabase.Instance; 
 
-        MemoryStream flag = readFile("./DemoFiles/flag.txt");
-        f_db.WriteFile("flag", flag, admin_id);
+        f_db.WriteFile("flag", readFile("./DemoFiles/flag.txt"), admin_id);
         f_db.WriteFile("flower.jpg", readFile("./DemoFiles/flower.jpg"), agent_id);
         f_db.WriteFile("README.md", readFile("./DemoFiles/README.md"), agent_id);
         f_db.WriteFile("globe.mov", readFile("./DemoFiles/globe.mov"), agent_id);
