@@ -54,9 +54,7 @@ public class MessageInspection : IDispatchMessageInspector
 
         // Copy the request so that it can be written to and read from
         // Do NOT dispose buffer!  We will be in trouble!
-        {
-            request = buffer.CreateMessage();
-        }
+        request = buffer.CreateMessage();
 
         return null;
     }
